@@ -23,7 +23,7 @@ internal class Setup:Form {
  /// Lowercase hex SHA-256 of payload.zip; Install compares the computed digest to it as an exact
  /// string, so the case matters.
  /// </summary>
- const string Hash="cbde28a658d39fcb094e6e6fd8f364033ae1f6183a19603a343b225de49155d2";
+ const string Hash="6b3e63d02bba739b9e38c32d3c64f640c574a1194436a2ff03e49609d98b7215";
  /// <summary>
  /// root is the per-user install base; Install puts the app, the usage note and its temporary
  /// staging and backup folders under it.
