@@ -82,6 +82,9 @@ class Client : Form {
                 // the default and Handled hides the built-in download UI.
                 core.DownloadStarting += (sender,arg)=>{ using(SaveFileDialog dialog=new SaveFileDialog()){ dialog.FileName=Path.GetFileName(arg.ResultFilePath); dialog.Title="保存文件"; if(dialog.ShowDialog(this)!=DialogResult.OK) arg.Cancel=true; else {arg.ResultFilePath=dialog.FileName; arg.Handled=true;}}};
                 core.NavigationCompleted += async (sender,arg) => {
+                    // A navigation cancelled by NavigationStarting also completes, unsuccessfully;
+                    // it is skipped so it neither shows the network dialog nor ends a self-test.
+                    if(arg.WebErrorStatus==CoreWebView2WebErrorStatus.OperationCanceled) return;
                     // In self-test, each completed navigation waits 1.5 s, writes the title and
                     // whether #authForm exists to result.json, saves a PNG preview, then closes.
                     if(test) await Task.Delay(1500);

@@ -23,7 +23,7 @@ internal class Setup:Form {
  /// Lowercase hex SHA-256 of payload.zip; Install compares the computed digest to it as an exact
  /// string, so the case matters.
  /// </summary>
- const string Hash="6b3e63d02bba739b9e38c32d3c64f640c574a1194436a2ff03e49609d98b7215";
+ const string Hash="eb871f866cf592f4ebbc5e40972def86141b47c8186dc3b4d81bdb713e8ef256";
  /// <summary>
  /// root is the per-user install base; Install puts the app, the usage note and its temporary
  /// staging and backup folders under it.
