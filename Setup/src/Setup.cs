@@ -121,7 +121,7 @@ report(100);
  static void CreateShortcut(string path,string target){
   // Uses the WScript.Shell COM object through late binding; both COM references are released after
   // Save.
-  var type=Type.GetTypeFromProgID("WScript.Shell");var shell=Activator.CreateInstance(type);
+  var shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
   // The ",0" suffix on IconLocation selects the first icon in the target executable.
   dynamic link=((dynamic)shell).CreateShortcut(path);link.TargetPath=target;link.WorkingDirectory=Path.GetDirectoryName(target);link.Description="玩具仓库存管理";link.IconLocation=target+",0";link.Save();Marshal.FinalReleaseComObject(link);Marshal.FinalReleaseComObject(shell);
  }
